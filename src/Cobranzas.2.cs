@@ -12,13 +12,6 @@ namespace ZalroRex
     public partial class Cobranzas
     {
 
-        string sql;
-        SqlCommand cmd;
-        SqlDataAdapter da;
-        SqlConnection cnn = new SqlConnection();
-        SqlTransaction myTrans;
-
-
         public DataTable DsRecorrerBilletes(long CodCobranza, long Mon_codMoneda, long codForCobro)
         {
             // Rows from earlier calls are cleared so the table holds only this payment's
@@ -86,7 +79,7 @@ namespace ZalroRex
                     for (int i = 0; i <= DetFactura.Rows.Count - 1; i++)
                     {
                         decimal decimalImporte = Convert.ToDecimal(DetFactura.Rows[i]["Importe"]);
-                        string strImporte = Convert.ToString(decimalImporte);
+                        string strImporte = Convert.ToString(decimalImporte, formato);
 
                         // This turns decimal text written with a comma as the decimal mark into
                         // the dot form SQL expects. For example, "1234,5" becomes "1234.5". The
@@ -390,8 +383,5 @@ namespace ZalroRex
             }
             finally { cnn.Close(); aBD.Cerrar(ref cnn); }
         }
-
-
-        DataTable dtBilletes;
     }
 }

@@ -1,0 +1,17 @@
+namespace Funcion
+{
+	public class Funcion
+	{
+	}
+
+	public class Cadenas
+	{
+	}
+}
+
+namespace SentAuditoria
+{
+	public class Auditoria
+	{
+	}
+}
