@@ -10,7 +10,7 @@ dotnet build "$1" -v q -nologo
 dotnet build stubs/SqlServer -v q -nologo
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 1433 db/esquema.sql $([ "$1" = example ] && echo example/datos.sql) &
 trap "kill $!" EXIT
-until (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null; do sleep 0.2; done
+until (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null; do kill -0 $!; sleep 0.2; done
 if [ "$1" = tests ]; then
 	xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
 		tests/bin/Debug/net48/ZalroRex.Cobranzas.Tests.dll

@@ -5,6 +5,7 @@
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
+using System.Numerics;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
@@ -18,10 +19,7 @@ string[] formatos = { "yyyyMMdd", "yyyyMMdd HH:mm", "yyyyMMdd HH:mm:ss", "dd/MM/
 
 var db = new SqliteConnection("Data Source=:memory:");
 db.Open();
-// CAST(x AS DATETIME) - dias; SQL Server reads '' as 1900-01-01.
-db.CreateFunction("dt", (object? v, double dias) => v is null or DBNull ? null : DateTime.ParseExact(
-	v.ToString()!.Trim() is var s && s == "" ? "19000101" : s, formatos, CultureInfo.InvariantCulture,
-	DateTimeStyles.None).AddDays(-dias).ToString("yyyy-MM-dd HH:mm:ss"));
+db.CreateFunction<object?, double, string?>("dt", Fecha);
 // CONVERT(VARCHAR(10), x, 103): dd/mm/yyyy.
 db.CreateFunction("f103", (string? v) => v is null ? null : $"{v[8..10]}/{v[5..7]}/{v[..4]}");
 
@@ -36,6 +34,15 @@ while (true)
 {
 	var cliente = escucha.AcceptTcpClient();
 	new Thread(() => Atender(cliente.GetStream())).Start();
+}
+
+// CAST(x AS DATETIME) - dias, in the sortable form. SQL Server reads '' as 1900-01-01.
+string? Fecha(object? v, double dias)
+{
+	if (v is null or DBNull) return null;
+	string s = v.ToString()!.Trim();
+	return DateTime.ParseExact(s == "" ? "19000101" : s, formatos, CultureInfo.InvariantCulture, DateTimeStyles.None)
+		.AddDays(-dias).ToString("yyyy-MM-dd HH:mm:ss");
 }
 
 void Atender(NetworkStream red)
@@ -53,7 +60,25 @@ void Atender(NetworkStream red)
 				mensaje.Write(Leer(red, (cabecera[2] << 8 | cabecera[3]) - 8));
 			} while ((cabecera[1] & 1) == 0);
 			var salida = new MemoryStream();
-			lock (db) Responder(cabecera[0], mensaje.ToArray(), new BinaryWriter(salida, Encoding.Unicode));
+			var w = new BinaryWriter(salida, Encoding.Unicode);
+			lock (db)
+				try
+				{
+					Responder(cabecera[0], mensaje.ToArray(), w);
+				}
+				catch (Exception e)
+				{
+					// ERROR: number, state, class 16, message, server, procedure, line
+					var m = Encoding.Unicode.GetBytes(e.Message);
+					w.Write((byte)0xAA);
+					w.Write((ushort)(14 + m.Length));
+					w.Write(50000);
+					w.Write(new byte[] { 1, 16 });
+					w.Write((ushort)(m.Length / 2));
+					w.Write(m);
+					w.Write(new byte[] { 0, 0, 1, 0, 0, 0 });
+					Hecho(w, 2, 0);
+				}
 			var datos = salida.ToArray();
 			for (int i = 0, n = 1; ; i += 4088, n++)
 			{
@@ -101,7 +126,8 @@ void Responder(byte tipo, byte[] d, BinaryWriter w)
 			Hecho(w, 0, 0);
 			break;
 		case 1:   // SQL batch
-			Ejecutar(Encoding.Unicode.GetString(d, p, d.Length - p), new(), w);
+			Lote(Encoding.Unicode.GetString(d, p, d.Length - p), new(), w);
+			Hecho(w, 0, 0);
 			break;
 		case 3:   // RPC: sp_executesql (id 10) with the statement, the declarations, then the values
 			p += d[p] == 0xFF ? 6 : 4 + 2 * BitConverter.ToUInt16(d, p);
@@ -112,7 +138,8 @@ void Responder(byte tipo, byte[] d, BinaryWriter w)
 				p += 2 + 2 * d[p];
 				valores.Add((nombre, Valor(d, ref p)));
 			}
-			Ejecutar((string)valores[0].Item2!, valores.Skip(2).ToDictionary(v => v.Item1, v => v.Item2), w);
+			Lote((string)valores[0].Item2!, valores.Skip(2).ToDictionary(v => v.Item1, v => v.Item2), w);
+			Hecho(w, 0, 0);
 			break;
 	}
 }
@@ -120,61 +147,27 @@ void Responder(byte tipo, byte[] d, BinaryWriter w)
 // One parameter value of an RPC: its TYPE_INFO, then the value.
 static object? Valor(byte[] d, ref int p)
 {
-	byte tipo = d[p++];
-	if (tipo is 0xE7 or 0xA7 or 0xEF or 0xAF)   // (n)varchar, (n)char
+	byte tipo = d[p], escala = d[p + 3];
+	if (tipo == 0xE7)   // nvarchar: max length and collation, then the length in bytes (0xFFFF is NULL)
 	{
-		bool max = BitConverter.ToUInt16(d, p) == 0xFFFF;
-		p += 7;
-		var texto = new MemoryStream();
-		if (max && BitConverter.ToInt64(d, p) == -1) { p += 8; return null; }
-		if (max)
-			for (p += 8; BitConverter.ToInt32(d, p) is var trozo && (p += 4) > 0 && trozo > 0; p += trozo)
-				texto.Write(d, p, trozo);
-		else if (BitConverter.ToUInt16(d, p) is var largo && (p += 2) > 0 && largo != 0xFFFF)
-			texto.Write(d, (p += largo) - largo, largo);
-		else
-			return null;
-		return (tipo & 0x40) != 0 ? Encoding.Unicode.GetString(texto.ToArray()) : Encoding.Latin1.GetString(texto.ToArray());
+		int largo = BitConverter.ToUInt16(d, p + 8);
+		p += 10;
+		if (largo == 0xFFFF) return null;
+		p += largo;
+		return Encoding.Unicode.GetString(d, p - largo, largo);
 	}
-	int escala = tipo is 0x6A or 0x6C ? d[(p += 3) - 1] : 0;
-	if (tipo is not (0x6A or 0x6C)) p++;
-	int n = d[p++];
-	p += n;
+	// intn and floatn: max length; decimaln and numericn: max length, precision, scale. Then the length (0 is NULL).
+	p += tipo is 0x6A or 0x6C ? 4 : 2;
+	int n = d[p], i = p + 1;
+	p += 1 + n;
 	if (n == 0) return null;
-	int i = p - n;
 	return tipo switch
 	{
 		0x26 => n switch { 1 => d[i], 2 => BitConverter.ToInt16(d, i), 4 => BitConverter.ToInt32(d, i), _ => BitConverter.ToInt64(d, i) },
 		0x6D => n == 4 ? BitConverter.ToSingle(d, i) : BitConverter.ToDouble(d, i),
-		0x68 => d[i],
-		0x6A or 0x6C => (double)new decimal(Entero(d, i + 1, n - 1), Entero(d, i + 5, n - 5), Entero(d, i + 9, n - 9), d[i] == 0, (byte)escala),
+		0x6A or 0x6C => (d[i] == 0 ? -1 : 1) * (double)new BigInteger(d.AsSpan(i + 1, n - 1), true) / Math.Pow(10, escala),
 		_ => throw new NotSupportedException($"TDS type 0x{tipo:X2}"),
 	};
-}
-
-// The 4 bytes of a little-endian integer from i, of which only the first n are there.
-static int Entero(byte[] d, int i, int n) => n <= 0 ? 0 : BitConverter.ToInt32([.. d[i..(i + Math.Min(n, 4))], 0, 0, 0], 0);
-
-void Ejecutar(string sql, Dictionary<string, object?> variables, BinaryWriter w)
-{
-	try
-	{
-		Lote(sql, variables, w);
-		Hecho(w, 0, 0);
-	}
-	catch (Exception e)
-	{
-		// ERROR: number, state, class 16, message, server, procedure, line
-		var m = Encoding.Unicode.GetBytes(e.Message);
-		w.Write((byte)0xAA);
-		w.Write((ushort)(14 + m.Length));
-		w.Write(50000);
-		w.Write(new byte[] { 1, 16 });
-		w.Write((ushort)(m.Length / 2));
-		w.Write(m);
-		w.Write(new byte[] { 0, 0, 1, 0, 0, 0 });
-		Hecho(w, 2, 0);
-	}
 }
 
 void Lote(string sql, Dictionary<string, object?> variables, BinaryWriter w)
