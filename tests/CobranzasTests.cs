@@ -9,8 +9,8 @@ using Xunit;
 namespace ZalroRex.Tests
 {
 	/// <summary>
-	/// The four calls of Cobranzas against the SQL Server stand-in, started on a fresh database by
-	/// run.sh. Each test works on codes of its own.
+	/// The four calls of Cobranzas against the SQL Server stand-in, started by run.sh on a fresh
+	/// database with the rows of tests/datos.sql.
 	/// </summary>
 	public class CobranzasTests
 	{
@@ -63,12 +63,6 @@ namespace ZalroRex.Tests
 		[Fact]
 		public void DsRecorrerBilletes_DesglosaDelBilleteMayorAlMenorSinLasFilasDeLaLlamadaAnterior()
 		{
-			Sql("INSERT INTO BILLETES VALUES (1, 'CIEN MIL  ') INSERT INTO BILLETES VALUES (2, 'CINCUENTA MIL') " +
-				"INSERT INTO COBRANZAS VALUES (100, 1, 1) INSERT INTO DESGLOSEBILLETE VALUES (100, 100, 1, 1) " +
-				"INSERT INTO DESGLOSEBILLETEDETALLE VALUES (100, 1) INSERT INTO DESGLOSEBILLETEDET VALUES (100, 1, 2, 3, 50000) " +
-				"INSERT INTO DESGLOSEBILLETEDET VALUES (100, 1, 1, 2, 100000) INSERT INTO COBRANZAS VALUES (101, 1, 1) " +
-				"INSERT INTO DESGLOSEBILLETE VALUES (101, 101, 1, 1) INSERT INTO DESGLOSEBILLETEDETALLE VALUES (101, 1) " +
-				"INSERT INTO DESGLOSEBILLETEDET VALUES (101, 1, 2, 1, 50000)");
 			Cobranzas cobranzas = new Cobranzas();
 			cobranzas.DsRecorrerBilletes(101, 1, 1);
 
@@ -81,15 +75,6 @@ namespace ZalroRex.Tests
 		[Fact]
 		public void Anular_DevuelveLosImportesBorraLoVinculadoYRegistraElCodigoSiguiente()
 		{
-			Sql(string.Concat(tablasVinculadas.Take(7).Select(t => "INSERT INTO " + t + " VALUES (200) ")) +
-				"INSERT INTO COBRANZAS VALUES (200, 1, 1) INSERT INTO DESGLOSEBILLETE VALUES (200, 200, 1, 1) " +
-				"INSERT INTO DESGLOSEBILLETEDETALLE VALUES (200, 1) INSERT INTO DESGLOSEBILLETEDET VALUES (200, 1, 1, 1, 100000) " +
-				"INSERT INTO FACTURACOBRAR VALUES (500, 1, 1000) INSERT INTO PAGARE VALUES (600, 2000) " +
-				"INSERT INTO PAGARECUOTAS VALUES (600, 2, 500) INSERT INTO MOVISUELDO VALUES (70) " +
-				"INSERT INTO MOVISUELDODETALLE VALUES (70, 3) INSERT INTO MOVISUELDODETALLE VALUES (70, 4) " +
-				"INSERT INTO FACTURAAFECTADARRHH VALUES (200, 70, 3) INSERT INTO COBRANZAS VALUES (201, 1, 1) " +
-				"INSERT INTO MOVISUELDO VALUES (71) INSERT INTO MOVISUELDODETALLE VALUES (71, 5) " +
-				"INSERT INTO FACTURAAFECTADARRHH VALUES (201, 71, 5)");
 			decimal anterior = Numero("SELECT ISNULL(MAX(CODANULADO), 0) FROM COMPROBANTEANULADO");
 			DataTable detalle = new DataTable();
 			detalle.Columns.Add("Importe", typeof(decimal));
@@ -106,7 +91,8 @@ namespace ZalroRex.Tests
 			Assert.Equal(2099.25m, Numero("SELECT SALDOPAGARE FROM PAGARE WHERE CODPAGARE = 600"));
 			Assert.Equal(0m, Numero("SELECT " + string.Join(" + ", tablasVinculadas.Concat(new[] { "FACTURAAFECTADARRHH" })
 				.Select(t => "(SELECT COUNT(*) FROM " + t + " WHERE CODCOBRANZA = 200)"))));
-			Assert.Equal(0m, Numero("SELECT COUNT(*) FROM DESGLOSEBILLETEDET WHERE CODDESGLOSE = 200"));
+			Assert.Equal(0m, Numero("SELECT (SELECT COUNT(*) FROM DESGLOSEBILLETEDET WHERE CODDESGLOSE = 200) " +
+				"+ (SELECT COUNT(*) FROM DESGLOSEBILLETEDETALLE WHERE CODDESGLOSE = 200)"));
 			Assert.Equal(4m, Numero("SELECT MAX(CODEMPLEADO) FROM MOVISUELDODETALLE WHERE CODMOVI = 70 HAVING COUNT(*) = 1"));
 			Assert.Equal(1m, Numero("SELECT COUNT(*) FROM MOVISUELDO WHERE CODMOVI = 70"));
 			Assert.Equal(anterior + 1, Numero("SELECT CODANULADO FROM COMPROBANTEANULADO WHERE NUMCOMPROBANTE = 'A-200'"));
@@ -120,7 +106,6 @@ namespace ZalroRex.Tests
 		[Fact]
 		public void Anular_QueFallaDeshaceTodoYAvisa()
 		{
-			Sql("INSERT INTO COBRANZAS VALUES (210, 1, 1) INSERT INTO FACTURACOBRAR VALUES (510, 1, 1000)");
 			DataTable detalle = new DataTable();
 			detalle.Columns.Add("Importe");
 			detalle.Columns.Add("CodPagare");
@@ -151,8 +136,6 @@ namespace ZalroRex.Tests
 		[Fact]
 		public void ActualizarCobranzas_ImportaElDiaDelUltimoCierreConLosCodigosYBorraLasTablasDeTrabajo()
 		{
-			Sql("INSERT INTO EMISORPOS VALUES (31, 1, '002') INSERT INTO FACTURADORPOS VALUES (41, 1, '07') " +
-				"INSERT INTO EQUIPOPOS VALUES (51, 1, '00009')");
 			string archivo = Path.GetTempFileName();
 			File.WriteAllLines(archivo, new[] { Linea("00001000001", "20261214 10:15:00", "000000150.50"),
 				Linea("00001000002", "20261214 17:00:00", "000000020.00"), Linea("00001000003", "20261213 09:00:00", "000000300.00") });
