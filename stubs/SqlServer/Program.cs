@@ -116,18 +116,15 @@ void Responder(byte tipo, byte[] d, BinaryWriter w)
 			w.Write(new byte[] { 1, 0x74, 0, 0, 4 });
 			w.Write(Texto("SQL"));
 			w.Write(new byte[] { 15, 0, 7, 0xD0 });
-			Hecho(w, 0, 0);
 			break;
 		case 14:   // transaction manager: 5 begin, 7 commit, 8 rollback
 			int pedido = BitConverter.ToUInt16(d, p);
 			Sqlite(pedido == 5 ? "BEGIN" : pedido == 7 ? "COMMIT" : "ROLLBACK", new()).ExecuteNonQuery();
 			byte[] descriptor = [8, 1, 0, 0, 0, 0, 0, 0, 0];
 			Cambio(w, (byte)(pedido == 5 ? 8 : pedido == 7 ? 9 : 10), pedido == 5 ? descriptor : [0], pedido == 5 ? [0] : descriptor);
-			Hecho(w, 0, 0);
 			break;
 		case 1:   // SQL batch
 			Lote(Encoding.Unicode.GetString(d, p, d.Length - p), new(), w);
-			Hecho(w, 0, 0);
 			break;
 		case 3:   // RPC: sp_executesql (id 10) with the statement, the declarations, then the values
 			p += d[p] == 0xFF ? 6 : 4 + 2 * BitConverter.ToUInt16(d, p);
@@ -139,9 +136,9 @@ void Responder(byte tipo, byte[] d, BinaryWriter w)
 				valores.Add((nombre, Valor(d, ref p)));
 			}
 			Lote((string)valores[0].Item2!, valores.Skip(2).ToDictionary(v => v.Item1, v => v.Item2), w);
-			Hecho(w, 0, 0);
 			break;
 	}
+	if (tipo != 0x12) Hecho(w, 0, 0);   // the final DONE of every answer but PRELOGIN's
 }
 
 // One parameter value of an RPC: its TYPE_INFO, then the value.
