@@ -51,9 +51,9 @@ namespace ZalroRex
 			this.auditoria = new Auditoria();
 			this.max = new Funcion.Funcion();
 			this.ser = new BD.ABD();
-			// Passing true lets user overrides from the machine's regional settings replace the
-			// es-PY defaults, so date and number formats can differ between machines.
-			this.formato = new CultureInfo("es-PY", true);
+			// Passing false keeps the es-PY defaults, such as the comma as the decimal mark, whatever
+			// the machine's regional settings say.
+			this.formato = new CultureInfo("es-PY", false);
 			// The table is created empty, with no columns or rows yet.
 			this.dtBilletes = new DataTable("BILLETES");
 		}

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -75,6 +76,8 @@ namespace ZalroRex.Tests
 		[Fact]
 		public void Anular_DevuelveLosImportesBorraLoVinculadoYRegistraElCodigoSiguiente()
 		{
+			// A machine whose culture writes a dot as the decimal mark.
+			CultureInfo.CurrentCulture = new CultureInfo("en-US");
 			decimal anterior = Numero("SELECT ISNULL(MAX(CODANULADO), 0) FROM COMPROBANTEANULADO");
 			DataTable detalle = new DataTable();
 			detalle.Columns.Add("Importe", typeof(decimal));
