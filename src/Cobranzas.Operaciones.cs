@@ -20,7 +20,6 @@ namespace ZalroRex
             dtBilletes.Rows.Clear();
             ABD aBD = new ABD();
             cnn = aBD.Abrir();
-            sql = "";
             // IMPORTE is the unit value times the count. For example, 5 notes with a unit value of
             // 100 give 500. Rows are ordered by breakdown, then from the highest note value down.
             sql = " " +
@@ -64,7 +63,6 @@ namespace ZalroRex
                    long codEmpresa, string numero, string cotizacion1,
                    string cotizacion2, string importe, byte tipo, string fechaComprobante)
         {
-            cnn = new SqlConnection();
             ABD aBD = new ABD();
             cnn = aBD.Abrir();
             SqlCommand Comando = cnn.CreateCommand();
@@ -107,11 +105,9 @@ namespace ZalroRex
                         else
                         {
 
-                            sql = "";
                             sql = "" + "UPDATE PAGARECUOTAS SET SALDO = SALDO+ " + strImporte + " WHERE CODPAGARE = @CODPAGARE" + " AND NUMEROCUOTA = @CUOTA" + "";
                             Comando.CommandText = sql;
                             Comando.ExecuteNonQuery();
-                            sql = "";
                             sql = "" + "UPDATE PAGARE SET SALDOPAGARE = SALDOPAGARE+ " + strImporte + " WHERE CODPAGARE = @CODPAGARE" + "";
                             Comando.CommandText = sql;
                             Comando.ExecuteNonQuery();
@@ -124,34 +120,27 @@ namespace ZalroRex
                 Comando.Parameters.Clear();
                 Comando.Parameters.AddWithValue("@CODCOBRANZA", codCobranza.Trim());
 
-                sql = "";
                 sql = "DELETE FROM CHEQUERECIBIDO WHERE CODCOBRANZA = @CODCOBRANZA";
                 Comando.CommandText = sql;
                 Comando.ExecuteNonQuery();
-                sql = "";
                 sql = "DELETE FROM TARJETA WHERE CODCOBRANZA = @CODCOBRANZA";
                 Comando.CommandText = sql;
                 Comando.ExecuteNonQuery();
-                sql = "";
                 sql = "DELETE FROM NOTACREDITO WHERE CODCOBRANZA = @CODCOBRANZA";
                 Comando.CommandText = sql;
                 Comando.ExecuteNonQuery();
-                sql = "";
                 sql = "DELETE FROM DEFINIDOS WHERE CODCOBRANZA = @CODCOBRANZA";
                 Comando.CommandText = sql;
                 Comando.ExecuteNonQuery();
-                sql = "";
                 sql = "DELETE FROM FACTURAAFECTADA WHERE CODCOBRANZA = @CODCOBRANZA";
                 Comando.CommandText = sql;
                 Comando.ExecuteNonQuery();
-                sql = "";
                 sql = "DELETE FROM FACTURAAFECTADA2 WHERE CODCOBRANZA = @CODCOBRANZA";
                 Comando.CommandText = sql;
                 Comando.ExecuteNonQuery();
                 sql = "DELETE FROM CAJAFACTURASCREDITO WHERE CODCOBRANZA = @CODCOBRANZA";
                 Comando.CommandText = sql;
                 Comando.ExecuteNonQuery();
-                sql = "";
                 // The two detail tables are deleted before DESGLOSEBILLETE, because their
                 // subqueries find the rows through that header. Deleting the header first would
                 // leave the details unreachable.
@@ -163,7 +152,6 @@ namespace ZalroRex
                 Comando.CommandText = sql;
                 Comando.ExecuteNonQuery();
 
-                sql = "";
                 // This takes the latest payroll movement linked to the payment and removes only
                 // the detail line for the linked employee. The movement header is deleted only
                 // when it has no detail lines left. This must run before FACTURAAFECTADARRHH is
@@ -184,16 +172,13 @@ namespace ZalroRex
 
                 Comando.CommandText = sql;
                 Comando.ExecuteNonQuery();
-                sql = "";
                 sql = "DELETE FROM FACTURAAFECTADARRHH WHERE CODCOBRANZA = @CODCOBRANZA";
                 Comando.CommandText = sql;
                 Comando.ExecuteNonQuery();
-                sql = "";
                 // The payment row goes last, after every record that refers to it.
                 sql = "DELETE FROM COBRANZAS WHERE CODCOBRANZA = @CODCOBRANZA";
                 Comando.CommandText = sql;
                 Comando.ExecuteNonQuery();
-                sql = "";
 
                 // Nulls become empty strings, because AddWithValue cannot take a null value.
                 Comando.Parameters.AddWithValue("@NUMERO", numero ?? "");
@@ -253,7 +238,6 @@ namespace ZalroRex
         /// </summary>
         public bool ActualizarCobranzas(string direccion, long empcodigo, long usucodigo, string fecha, long codequipo)
         {
-            cnn = new SqlConnection();
             ABD aBD = new ABD();
             cnn = aBD.Abrir();
             SqlCommand Comando = cnn.CreateCommand();
@@ -264,7 +248,6 @@ namespace ZalroRex
             try
             {
                 Comando.Parameters.AddWithValue("@FECHA", fecha ?? "");
-                sql = "";
                 // @FECHACIERREACTUAL is the terminal's latest close. When the terminal has no
                 // close yet, it is @FECHA. @FECHAULTIMOCIERRE is the close before that one. When
                 // there is none, it is midnight of the previous day. For example, a latest close
@@ -354,7 +337,6 @@ namespace ZalroRex
         /// </summary>
         public bool CierreCobranzasPOS(long empcodigo, long usucodigo, string fechahora, long codequipo)
         {
-            cnn = new SqlConnection();
             ABD aBD = new ABD();
             cnn = aBD.Abrir();
             SqlCommand Comando = cnn.CreateCommand();
@@ -365,7 +347,6 @@ namespace ZalroRex
             try
             {
                 Comando.Parameters.AddWithValue("@FECHAHORA", fechahora ?? "");
-                sql = "";
                 sql = "DECLARE @CODIGO NUMERIC(18,0) SET @CODIGO = (SELECT ISNULL(MAX(CODCIERREPOS),0) + 1 FROM CIERRECOBRANZASPOS) INSERT INTO CIERRECOBRANZASPOS (CODCIERREPOS,CODEQUIPO,FECHACIERRE,CODUSUARIO,CODEMPRESA,FECGRA) VALUES(@CODIGO," + codequipo + ",@FECHAHORA," + usucodigo + "," + empcodigo + ",GETDATE()) ";
                 Comando.CommandTimeout = 15000;
                 Comando.CommandText = sql;
